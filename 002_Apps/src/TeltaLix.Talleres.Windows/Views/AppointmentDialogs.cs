@@ -194,7 +194,7 @@ public static class AppointmentDialogs
         body.Children.Add(notes);
         body.Children.Add(error);
         var title = existing is null ? s.T("agenda.new") : existing?.Status == "requested" ? s.T("agenda.assign") : s.T("agenda.edit");
-        dialog = Ui.Dialog(title, body, s.T("workshop.save"), s.T("workshop.cancel"), wide: 560);
+        dialog = Ui.Dialog(title, body, s.T("workshop.save"), s.T("workshop.cancel"), width: 560);
         RenderVehicle();
         if (existing is null)
         {
@@ -224,7 +224,7 @@ public static class AppointmentDialogs
             then = action;
             dialog?.Hide();
         }
-        var fields = new List<FrameworkElement> { Ui.Field(s.T("agenda.vehicle"), "",VehicleTag.Build(a.Vehicle, null, s.T("common.empty"), link: true)) };
+        var fields = new List<FrameworkElement> { Ui.Field(s.T("agenda.vehicle"), "",VehicleTag.Build(a.Vehicle, null, s.T("common.empty"), copy: true)) };
         if (a.Client is { } client)
         {
             var open = new HyperlinkButton { Content = client.Name, Padding = new Thickness(0), Margin = new Thickness(0, 2, 0, 0) };
@@ -312,7 +312,7 @@ public static class AppointmentDialogs
         // The primary button moves a scheduled booking into the workshop and one in the workshop to done.
         var primary = a.Status == "scheduled" ? s.T("agenda.action.in") : a.Status == "in_shop" ? s.T("agenda.action.done") : null;
         var next = a.Status == "scheduled" ? "in_shop" : "done";
-        dialog = Ui.Dialog(string.IsNullOrWhiteSpace(a.Title) ? s.T("agenda.title") : a.Title, body, primary, s.T("native.web.close"), s.T("agenda.edit"), wide: 720);
+        dialog = Ui.Dialog(string.IsNullOrWhiteSpace(a.Title) ? s.T("agenda.title") : a.Title, body, primary, s.T("native.web.close"), s.T("agenda.edit"), width: 720);
         if (primary != null)
         {
             Ui.OnPrimary(dialog, error, () => AppState.Data.SetAppointmentStatus(a.Id, next));
@@ -333,7 +333,7 @@ public static class AppointmentDialogs
             catch (Exception e)
             {
                 Log.Write("appointment: " + e.Message);
-                await Ui.Dialog(s.T("agenda.title"), Ui.Text(s.T(ErrorKeys.Of(e)), "BodyTextBlockStyle", wrap: true), close: s.T("native.web.close")).ShowAsync();
+                await Ui.Dialog(s.T("agenda.title"), Ui.Text(s.T(ErrorKeys.Of(e)), "BodyTextBlockStyle", wrap: true), null, s.T("native.web.close")).ShowAsync();
                 return DetailResult.None;
             }
         }

@@ -19,16 +19,35 @@ public static class Ui
     public static FontIcon Icon(string glyph, double size = 16) => new() { Glyph = glyph, FontSize = size };
 
     public static TextBlock Text(string text, string style = "BodyTextBlockStyle",
-        bool wrap = true) => new()
+        bool wrap = true, bool secondary = false, bool bold = false)
     {
-        Text = text,
-        Style = Style(style),
-        TextWrapping = wrap ? TextWrapping.WrapWholeWords : TextWrapping.NoWrap,
-        TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
-    };
+        var block = new TextBlock
+        {
+            Text = text,
+            Style = Style(style),
+            TextWrapping = wrap ? TextWrapping.WrapWholeWords : TextWrapping.NoWrap,
+            TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
+        };
+        if (secondary) block.Foreground = Brush("TextFillColorSecondaryBrush");
+        if (bold) block.FontWeight = Semibold;
+        return block;
+    }
 
+    // Secondary text by default; secondary: false keeps its size in the primary colour.
     public static TextBlock Secondary(string text, bool caption = false,
-        bool wrap = true) => Text(text, caption ? "SecondaryCaptionStyle" : "SecondaryTextStyle", wrap);
+        bool wrap = true, bool secondary = true, bool medium = false, bool center = false, bool tiny = false)
+    {
+        var block = Text(text, caption || tiny ? "SecondaryCaptionStyle" : "SecondaryTextStyle", wrap);
+        if (!secondary) block.Foreground = Brush("TextFillColorPrimaryBrush");
+        if (medium) block.FontWeight = Microsoft.UI.Text.FontWeights.Medium;
+        if (center)
+        {
+            block.HorizontalAlignment = HorizontalAlignment.Center;
+            block.TextAlignment = TextAlignment.Center;
+        }
+        if (tiny) block.FontSize = 11;
+        return block;
+    }
 
     public static TextBlock Strong(string text, bool wrap = false) =>
         Text(text, "BodyStrongTextBlockStyle", wrap);

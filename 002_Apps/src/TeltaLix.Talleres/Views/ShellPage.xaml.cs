@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TeltaLix.Talleres.Controls;
 using TeltaLix.Talleres.Core;
-using TeltaLix.Talleres.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;

@@ -18,7 +18,7 @@ public sealed class WeekGantt : UserControl
         Strings s = AppState.S;
         (int h0, int h1) = Rules.DayHours(shop.OpeningHours);
         List<DateTime> days = Rules.ShownDays(week, items, Rules.WorkingDays(shop.OpeningHours));
-        List<Appointment> timed = items.Where(a => a.Span().HasValue).OrderBy(a => a.Span()!.Value.Start).ToList();
+        List<Appointment> timed = items.Where(a => a.Span().HasValue).OrderBy(a => a.Span()!.Value.From).ToList();
         if (timed.Count == 0 || days.Count == 0) { Content = Ui.Secondary(s.T("agenda.ganttEmpty"), center: true); return; }
         Grid g = new() { ColumnSpacing = 0 };
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(compact ? 280 : 320) });

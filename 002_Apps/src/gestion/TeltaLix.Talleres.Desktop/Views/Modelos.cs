@@ -2,5 +2,3 @@ namespace TeltaLix.Talleres.Views;
 
 /// <summary>Qué acción pidió el usuario en el panel de detalle.</summary>
 public enum DetailResult { None, Changed, Edit, OpenClient }
-
-public enum GateKind { Link, Setup, Offline }

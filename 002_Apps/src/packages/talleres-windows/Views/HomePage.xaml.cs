@@ -77,7 +77,7 @@ public sealed partial class HomePage : Page
 
             Week.Show(week, meetings.Where(a => a.Starts < week.AddDays(7) && WeekStates.Shown(a)).ToList(), shop, now, true);
             Coming.ItemsSource = coming.Select(a => new ApptRow(a, a.Starts)).ToList();
-            Going.ItemsSource = going.Select(a => { var r = new ApptRow(a, a.Ends); r.Out = true; return r; }).ToList();
+            Going.ItemsSource = going.Select(a => new ApptRow(a, a.Ends) { Out = true }).ToList();
             NoneIn.Visibility = coming.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             NoneOut.Visibility = going.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }

@@ -50,7 +50,7 @@ public sealed class ApptRow
     public string StepGlyph => Out ? "\uE8FB" : "\uE749";
     public string StepTip => AppState.T(Out ? "agenda.action.done" : "agenda.action.in");
 
-    public ApptRow(Appointment a, DateTime? at)
+    public ApptRow(Appointment a, DateTime? at = null)
     {
         A = a;
         var s = AppState.S;
@@ -202,6 +202,7 @@ public sealed class InShopRow
 
     /// <summary>When it is supposed to go out, if planned.</summary>
     public string Until => A.Ends is { } t ? AppState.T("inShop.until", ("date", AppState.S.WhenInSentence(t))) : "";
+    public bool HasUntil => Until.Length > 0;
 
     public ShopColour.Swatch? Swatch { get; }
     /// <summary>The shop's own paint name, or else the colour family.</summary>
