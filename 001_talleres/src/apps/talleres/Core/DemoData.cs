@@ -367,7 +367,7 @@ public sealed class DemoData : IWorkshopData, IWorkshopAuth
     public async Task<ShopClient?> GetClient(string shopId, string id)
     { await Done(); return clients.FirstOrDefault(c => c.Id == id); }
 
-    static ShopVehicle VehicleOf(VehicleDraft d, ShopVehicle? into = null)
+    internal static ShopVehicle VehicleOf(VehicleDraft d, ShopVehicle? into = null)
     {
         var v = into ?? new ShopVehicle();
         v.Plate = Blank(d.Plate)?.ToUpperInvariant();
@@ -382,7 +382,7 @@ public sealed class DemoData : IWorkshopData, IWorkshopAuth
         return v;
     }
 
-    static void Fill(ShopClient c, ClientDraft d)
+    internal static void Fill(ShopClient c, ClientDraft d)
     {
         c.Name = d.Name.Trim();
         c.Document = Blank(Rules.FormatDocument(d.Document)); c.Phone = Blank(d.Phone) == null ? null : Rules.E164Phone(d.Phone); c.Email = Blank(d.Email)?.ToLowerInvariant();
