@@ -46,6 +46,9 @@ public static class PrintStation
         }
     }
 
+    /// <summary>Whether this computer is printing the shop's tickets.</summary>
+    public static bool Running => timer is not null;
+
     public static void Start(Window window)
     {
         if (AppState.Demo || timer is not null) return;
