@@ -11,7 +11,7 @@ namespace TeltaLix.Talleres.Views;
 /// </summary>
 public static class ClientDialogs
 {
-    static Grid Columns(params FrameworkElement[] items)
+    internal static Grid Columns(params FrameworkElement[] items)
     {
         var g = new Grid { ColumnSpacing = 12, RowSpacing = 12 };
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
