@@ -32,6 +32,7 @@ public class ShippedTextsTests
             .Concat(Enumerable.Range(0, 10).Select(i => "native.vehicle.colorFamily" + i))
             .Concat(typeof(AppointmentStatus).GetFields().Select(f => "agenda.status." + f.GetValue(null)))
             .Concat(new[] { "body", "mechanical" }.Select(a => "work.area." + a))
+            .Concat(Rules.BodySteps.Concat(Rules.MechanicalSteps).Select(x => "work.step." + x))
             .Concat(Found(code, "\\(\"(\\w+)\", \"\\\\u[0-9A-F]{4}\"\\)").SelectMany(id => new[] { $"manual.{id}.title", $"manual.{id}.lead" }))
             .ToHashSet();
 
