@@ -102,7 +102,7 @@ public sealed class LiveData : IWorkshopData
     }
 
     public Task SetAppointmentClaim(string id, string claim) =>
-        c.Update("appointments", $"id=eq.{id}", new JsonObject { ["claim_number"] = Blank(claim) });
+        c.Update("appointments", $"id=eq.{id}", new JsonObject { ["claim_number"] = DemoData.Blank(claim) });
 
     public Task DeleteAppointment(string id) => c.Delete("appointments", $"id=eq.{id}");
 
@@ -128,10 +128,10 @@ public sealed class LiveData : IWorkshopData
     }
 
     public Task SetWorkLogName(string id, string name) =>
-        c.Update("work_logs", $"id=eq.{id}", new JsonObject { ["name"] = Blank(name) });
+        c.Update("work_logs", $"id=eq.{id}", new JsonObject { ["name"] = DemoData.Blank(name) });
 
     public Task SetWorkLogNote(string id, string note) =>
-        c.Update("work_logs", $"id=eq.{id}", new JsonObject { ["note"] = Blank(note) });
+        c.Update("work_logs", $"id=eq.{id}", new JsonObject { ["note"] = DemoData.Blank(note) });
 
     // The stage goes with its captures and their files.
     public async Task DeleteWorkLog(WorkLog log, IReadOnlyList<WorkPhoto> photos)
@@ -171,7 +171,7 @@ public sealed class LiveData : IWorkshopData
     };
 
     public Task SetWorkNote(string id, string note) =>
-        c.Update("work_photos", $"id=eq.{id}", new JsonObject { ["note"] = Blank(note) });
+        c.Update("work_photos", $"id=eq.{id}", new JsonObject { ["note"] = DemoData.Blank(note) });
 
     public async Task DeleteWorkPhoto(WorkPhoto photo)
     {
@@ -276,7 +276,7 @@ public sealed class LiveData : IWorkshopData
     // The point is read off the link itself, so the card centres on the shop.
     public Task SavePlace(string shopId, string? url)
     {
-        var link = Blank(url);
+        var link = DemoData.Blank(url);
         var point = link == null ? null : Rules.MapsCoords(link);
         return Shop(shopId, new JsonObject { ["maps_url"] = link, ["latitude"] = point?.lat, ["longitude"] = point?.lng });
     }
@@ -362,5 +362,4 @@ public sealed class LiveData : IWorkshopData
     private static string At(DateTimeOffset d) => Uri.EscapeDataString(d.ToString("o"));
     private static string At(DateTime d) => At(new DateTimeOffset(d));
     private static JsonNode? Node<T>(T value) => JsonSerializer.SerializeToNode(value, Json.Options);
-    private static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }

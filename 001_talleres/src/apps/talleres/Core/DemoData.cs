@@ -627,5 +627,5 @@ public sealed class DemoData : IWorkshopData, IWorkshopAuth
             }));
     }
 
-    static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    internal static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }
