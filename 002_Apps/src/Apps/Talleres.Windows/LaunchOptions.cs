@@ -17,13 +17,14 @@ public sealed record LaunchOptions(string? Theme, string? Page, (int Width, int 
 
     public static LaunchOptions Parse(IReadOnlyList<string> args)
     {
+        var list = args.ToList();
         string? Value(string flag)
         {
-            var i = args.ToList().IndexOf(flag);
-            return i >= 0 && i + 1 < args.Count ? args[i + 1] : null;
+            var i = list.IndexOf(flag);
+            return i >= 0 && i + 1 < list.Count ? list[i + 1] : null;
         }
 
-        var theme = Value("--theme") is "light" or "dark" or "system" ? Value("--theme") : null;
+        var theme = Value("--theme") is { } t && t is "light" or "dark" or "system" ? t : null;
         var page = Value("--page") is { } p && Pages.Contains(p) ? p : null;
         var size = Regex.Match(Value("--size") ?? "", @"^(\d{2,5})x(\d{2,5})$");
         return new LaunchOptions(theme, page,
