@@ -27,4 +27,30 @@ public class DemoDataTests
         Assert.Equal("SBC 9999", inShop.Vehicle!.Plate);
         Assert.Contains(await demo.ListHistory(shop), a => a.Id == visit);
     }
+
+    [Fact]
+    public async Task AStageOrBookingMadeAfterADeleteGetsAnIdOfItsOwn()
+    {
+        var demo = new DemoData();
+        var shop = (await demo.MyMemberships())[0].Shop!.Id;
+        var visits = await demo.ListAppointments(shop, DateTime.MinValue, DateTime.MaxValue);
+
+        await demo.DeleteAppointment(visits[0].Id);
+        var at = DemoData.Now.AddHours(1);
+        var visit = await demo.SaveAppointment(null, visits[1].ClientVehicleId!, "Nueva visita", "", at, at.AddHours(1));
+        await demo.SetAppointmentClaim(visit, "S-42");
+        var saved = (await demo.GetAppointment(visit))!;
+        Assert.Equal(("Nueva visita", "S-42"), (saved.Title, saved.ClaimNumber));
+        var others = visits.Skip(1).Select(a => a.Id).ToList();
+        Assert.DoesNotContain(await demo.ListAppointments(shop, DateTime.MinValue, DateTime.MaxValue),
+            a => a.Id != visit && a.ClaimNumber == "S-42");
+
+        var stages = (await demo.ListWorkOf(others)).Logs;
+        await demo.DeleteWorkLog(stages[0], []);
+        var stage = await demo.StartWorkLog(shop, visit, "progress", "Diagnóstico");
+        await demo.SetWorkLogNote(stage, "Sin novedades");
+        Assert.Equal("Sin novedades", Assert.Single((await demo.ListWork(visit)).Logs).Note);
+        Assert.Equal(stages.Count - 1, (await demo.ListWorkOf(others)).Logs.Count);
+        Assert.DoesNotContain((await demo.ListWorkOf(others)).Logs, l => l.Note == "Sin novedades");
+    }
 }

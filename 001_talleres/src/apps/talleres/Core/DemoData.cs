@@ -228,7 +228,7 @@ public sealed class DemoData : IWorkshopData, IWorkshopAuth
     public async Task<string> StartWorkLog(string shopId, string appointmentId, string kind, string? name = null)
     {
         await Done();
-        var l = new WorkLog { Id = $"w{workLogs.Count + 1}", AppointmentId = appointmentId, Kind = kind, Name = name, CreatedAt = DateTimeOffset.Now };
+        var l = new WorkLog { Id = $"w{workLogs.Count + 1}-{Guid.NewGuid():N}", AppointmentId = appointmentId, Kind = kind, Name = name, CreatedAt = DateTimeOffset.Now };
         workLogs.Add(l); workLogAppointment[l.Id] = appointmentId; return l.Id;
     }
 
@@ -324,7 +324,7 @@ public sealed class DemoData : IWorkshopData, IWorkshopAuth
             var v = client.Vehicles.First(x => x.Id == clientVehicleId);
             a = new Appointment
             {
-                Id = $"a{appointments.Count + 1}", ShopId = shop.Id, ClientId = client.Id,
+                Id = $"a{appointments.Count + 1}-{Guid.NewGuid():N}", ShopId = shop.Id, ClientId = client.Id,
                 ClientVehicleId = v.Id, VehicleId = v.VehicleId,
                 Client = new AppointmentClient { Id = client.Id, Name = client.Name, Phone = client.Phone },
                 Vehicle = new VehicleRef { Id = v.Id, Plate = v.Plate, Brand = v.Brand, Model = v.Model, Year = v.Year },
