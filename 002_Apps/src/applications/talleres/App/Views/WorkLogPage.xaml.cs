@@ -75,8 +75,10 @@ public sealed partial class WorkLogPage : Page
         Heading.Children.Add(VehicleTag.Build(v.Vehicle, v.Client?.Name, s.T("common.empty"), copy: true));
         if (v.Title.Length > 0) Heading.Children.Add(Ui.Text(v.Title, "SubtitleTextBlockStyle"));
 
-        words = NoteWords.List(string.Join(" ", work.Logs.Select(l => l.Note).Concat(work.Photos.Select(p => p.Note))
-            .Where(n => !string.IsNullOrEmpty(n))));
+        // words are letters and '-' only, as NoteWords.PartialWord reads them: "rayado." offers "rayado"
+        var notes = string.Join(" ", work.Logs.Select(l => l.Note).Concat(work.Photos.Select(p => p.Note))
+            .Where(n => !string.IsNullOrEmpty(n)));
+        words = NoteWords.List(System.Text.RegularExpressions.Regex.Replace(notes, @"[^\p{L}-]+", " "));
 
         Stages.Children.Clear();
         if (work.Logs.Count == 0) Stages.Children.Add(Ui.Secondary(s.T("work.empty")));
@@ -419,8 +421,11 @@ public sealed partial class WorkLogPage : Page
     async Task Busy(System.Func<Task> change)
     {
         Spinner.Visibility = Visibility.Visible;
+        Error.IsOpen = false;
         await Act(change);
+        var failed = Error.IsOpen;
         await Load();
+        Error.IsOpen |= failed;   // the reload closes the bar; the change's message stays
     }
 
     async Task Act(System.Func<Task> change)
