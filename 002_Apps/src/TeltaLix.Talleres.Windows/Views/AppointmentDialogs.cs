@@ -57,7 +57,7 @@ public static class AppointmentDialogs
             }
             if (dialog is not null)
             {
-                dialog.IsPrimaryButtonEnabled = picked is not null;
+                dialog.IsPrimaryButtonEnabled = existing is not null || picked is not null;
             }
         }
 
@@ -198,7 +198,6 @@ public static class AppointmentDialogs
         RenderVehicle();
         if (existing is null)
         {
-            dialog.IsPrimaryButtonEnabled = false;
             _ = LoadChoices();
         }
         Ui.OnPrimary(dialog, error, Persist);
