@@ -50,7 +50,8 @@ public class DemoDataTests
         var stage = await demo.StartWorkLog(shop, visit, "progress", "Diagnóstico");
         await demo.SetWorkLogNote(stage, "Sin novedades");
         Assert.Equal("Sin novedades", Assert.Single((await demo.ListWork(visit)).Logs).Note);
-        Assert.Equal(stages.Count - 1, (await demo.ListWorkOf(others)).Logs.Count);
-        Assert.DoesNotContain((await demo.ListWorkOf(others)).Logs, l => l.Note == "Sin novedades");
+        var left = (await demo.ListWorkOf(others)).Logs;
+        Assert.Equal(stages.Count - 1, left.Count);
+        Assert.DoesNotContain(left, l => l.Note == "Sin novedades");
     }
 }
