@@ -146,7 +146,7 @@ public sealed class SupabaseClient
     {
         using var req = new HttpRequestMessage(method, url + "/auth/v1/" + path);
         req.Headers.Add("apikey", anonKey);
-        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (bearer ? Session?.AccessToken : null) ?? anonKey);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (bearer ? await Token() : null) ?? anonKey);
         if (body != null) req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         return await Send(req);
     }

@@ -66,6 +66,19 @@ public class SupabaseClientTests
     }
 
     [Fact]
+    public async Task APasswordIsSetUnderARefreshedToken()
+    {
+        var http = new CaptiveHandler((req, _) => CaptiveHandler.Json(
+            req.RequestUri!.AbsolutePath == "/auth/v1/token" ? SessionJson("fresh") : "{}"));
+        var auth = new LiveAuth(new SupabaseClient(Url, "anon", new MemoryStore(Signed(Now + 10)), http));
+
+        await auth.SetPassword("secreto-largo");
+
+        var put = Assert.Single(http.Sent, s => s.Method == HttpMethod.Put);
+        Assert.Equal((Url + "/auth/v1/user", "fresh"), (put.Url, put.Bearer));
+    }
+
+    [Fact]
     public async Task ARefusedRefreshClearsTheSessionAndSignsOut()
     {
         var store = new MemoryStore(Signed(Now - 5));
