@@ -171,7 +171,13 @@ public static class ClientDialogs
         if (result != ContentDialogResult.Secondary || vehicle == null) return false;
         if (!await Ui.Confirm(s.T("clients.vehicle.remove"), Rules.VehicleLine(vehicle), s.T("clients.vehicle.remove")))
             return false;
-        await AppState.Data.DeleteVehicle(vehicle.Id);
+        try { await AppState.Data.DeleteVehicle(vehicle.Id); }
+        catch (Exception ex)
+        {
+            Log.Write("remove vehicle: " + ex.Message);
+            await Ui.Dialog(s.T("clients.vehicle.remove"), Ui.Text(s.T(ErrorKeys.Of(ex))), null, s.T("native.web.close"), width: 400).ShowAsync();
+            return false;
+        }
         return true;
     }
 
