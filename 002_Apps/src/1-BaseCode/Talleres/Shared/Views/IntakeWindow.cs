@@ -26,7 +26,9 @@ public static class IntakeWindow
     public static async Task ShowPage(string path, string title, int width = 1040, int height = 900)
     {
         var url = AppState.Web(path);
-        var ticket = await AppState.Auth.WebSession();
+        string? ticket = null;
+        try { ticket = await AppState.Auth.WebSession(); }
+        catch (Exception e) { Log.Write("intake window: " + e.Message); }
         if (ticket is null) { AppState.Open(url); return; }
 
         var done = new TaskCompletionSource();
