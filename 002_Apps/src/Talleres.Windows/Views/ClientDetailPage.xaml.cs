@@ -49,6 +49,7 @@ public sealed partial class ClientDetailPage : Page
             Spinner.Visibility = Visibility.Collapsed;
             Error.Message = s.T(ErrorKeys.Of(ex));
             Error.IsOpen = true;
+            if (!Body.Children.Contains(Error)) Body.Children.Insert(0, Error);
             return;
         }
         Body.Children.Clear();
