@@ -138,7 +138,7 @@ public sealed class SupabaseClient
     {
         if (Session == null) return null;
         try { await Token(); }
-        catch (ApiException) { return null; }
+        catch (ApiException x) when (x.Status != 0) { return null; }
         return Session;
     }
 

@@ -79,7 +79,7 @@ public class SupabaseClientTests
     }
 
     [Fact]
-    public async Task ARefusedRefreshClearsTheSessionAndSignsOut()
+    public async Task ARefusedRefreshClearsTheSessionAndSignsOutAnOfflineOneKeepsIt()
     {
         var store = new MemoryStore(Signed(Now - 5));
         var http = new CaptiveHandler((_, _) => CaptiveHandler.Json(
@@ -92,6 +92,13 @@ public class SupabaseClientTests
         Assert.Null(store.Saved);
         Assert.Equal(1, signedOut);
         Assert.Null(auth.UserId);
+
+        // offline: the start fails as offline and the stored session stays
+        var kept = new MemoryStore(Signed(Now - 5));
+        var offline = new LiveAuth(new SupabaseClient(Url, "anon", kept,
+            new CaptiveHandler((_, _) => Throw(new HttpRequestException("no route")))));
+        Assert.Equal(0, (await Assert.ThrowsAsync<ApiException>(() => offline.Restore())).Status);
+        Assert.Equal("old", kept.Saved!.AccessToken);
     }
 
     [Fact]
