@@ -7,9 +7,9 @@ namespace TeltaLix.Talleres.Core.Tests;
 public class ShippedTextsTests
 {
     static readonly string Repo = FindRepo(new DirectoryInfo(AppContext.BaseDirectory));
-    static readonly string App = Path.Combine(Repo, "002_Apps", "src");
+    static readonly string App = Path.Combine(Repo, "TeltaLix.Talleres");
 
-    static string FindRepo(DirectoryInfo d) => Directory.Exists(Path.Combine(d.FullName, "002_Apps")) ? d.FullName : FindRepo(d.Parent!);
+    static string FindRepo(DirectoryInfo d) => Directory.Exists(Path.Combine(d.FullName, "TeltaLix.Talleres")) ? d.FullName : FindRepo(d.Parent!);
 
     static string Source(string dir, string pattern) => string.Join("\n", Directory
         .EnumerateFiles(dir, pattern, SearchOption.AllDirectories)
@@ -25,7 +25,7 @@ public class ShippedTextsTests
         var keys = Found(code, "\"([a-z][A-Za-z]*(?:\\.[A-Za-z0-9_]+)+)\"")
             .Where(k => !Regex.IsMatch(k, @"\.(json|dat|dll|ico|png|log)$"))
             .Concat(Found(xaml, @"\{\w+:L Key=([\w.]+)\}"))
-            .Concat(Found(File.ReadAllText(Path.Combine(Repo, "001_talleres", "src", "Core", "SupabaseClient.cs")), "\"((?:workshop|native)\\.[\\w.]+)\""))
+            .Concat(Found(File.ReadAllText(Path.Combine(Repo, "TeltaLix.Talleres.Core", "Core", "SupabaseClient.cs")), "\"((?:workshop|native)\\.[\\w.]+)\""))
             // the keys the code builds from parts
             .Concat(Rules.WorkshopServices.Select(x => "workshop.service." + x))
             .Concat(Rules.BodyTypes.Select(x => "native.vehicle.bodyType." + x))
