@@ -25,7 +25,7 @@ public class ShippedTextsTests
         var keys = Found(code, "\"([a-z][A-Za-z]*(?:\\.[A-Za-z0-9_]+)+)\"")
             .Where(k => !Regex.IsMatch(k, @"\.(json|dat|dll|ico|png|log)$"))
             .Concat(Found(xaml, @"\{\w+:L Key=([\w.]+)\}"))
-            .Concat(Found(File.ReadAllText(Path.Combine(Repo, "TeltaLix.Talleres.Core", "Core", "SupabaseClient.cs")), "\"((?:workshop|native)\\.[\\w.]+)\""))
+            .Concat(Found(File.ReadAllText(Path.Combine(Repo, "TeltaLix.Talleres.Core", "SupabaseClient.cs")), "\"((?:workshop|native)\\.[\\w.]+)\""))
             // the keys the code builds from parts
             .Concat(Rules.WorkshopServices.Select(x => "workshop.service." + x))
             .Concat(Rules.BodyTypes.Select(x => "native.vehicle.bodyType." + x))
