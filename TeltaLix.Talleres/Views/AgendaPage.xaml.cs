@@ -150,11 +150,11 @@ public sealed partial class AgendaPage : Page
 
     private async void OnAssign(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.DataContext is ApptRow r) await Assign(r.A);
+        if ((sender as FrameworkElement)?.DataContext is ApptRow r) await Assign(r.Appointment);
     }
 
     private async void OnOpenRequest(object sender, ItemClickEventArgs e)
-        => await Assign(((ApptRow)e.ClickedItem).A);
+        => await Assign(((ApptRow)e.ClickedItem).Appointment);
 
     private async void OnNew(object sender, RoutedEventArgs e)
     {

@@ -121,7 +121,7 @@ public sealed partial class ClientDetailPage : Page
             };
             list.ItemClick += async (_, args) =>
             {
-                if (await ClientDialogs.EditVehicle(c, ((VehicleRow)args.ClickedItem).V)) await Load();
+                if (await ClientDialogs.EditVehicle(c, ((VehicleRow)args.ClickedItem).Vehicle)) await Load();
             };
             vehicles.Children.Add(list);
         }

@@ -72,7 +72,7 @@ public sealed partial class ClientsPage : Page
     private void OnOpen(object sender, ItemClickEventArgs e)
     {
         var c = (ClientRow)e.ClickedItem;
-        Frame.Navigate(typeof(ClientDetailPage), c.C.Id);
+        Frame.Navigate(typeof(ClientDetailPage), c.Client.Id);
     }
 
     private async void OnNew(object sender, RoutedEventArgs e)

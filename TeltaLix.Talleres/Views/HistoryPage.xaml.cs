@@ -82,13 +82,13 @@ public sealed partial class HistoryPage : Page
         if (openFirst && selected == null)
         {
             selected = (rows.FirstOrDefault(r =>
-                             r.G.Visits.Any(v => v.Title.StartsWith("Chapa y pintura, lateral", StringComparison.Ordinal)))
-                         ?? rows.FirstOrDefault(r => r.G.Visits.Count > 1)
-                         ?? rows.FirstOrDefault())?.G.Key;
+                             r.History.Visits.Any(v => v.Title.StartsWith("Chapa y pintura, lateral", StringComparison.Ordinal)))
+                         ?? rows.FirstOrDefault(r => r.History.Visits.Count > 1)
+                         ?? rows.FirstOrDefault())?.History.Key;
             openFirst = false;
         }
 
-        var pick = rows.FirstOrDefault(r => r.G.Key == selected);
+        var pick = rows.FirstOrDefault(r => r.History.Key == selected);
         if (pick != null)
             Vehicles.SelectedItem = pick;
         else if (selected != null && items.All(g => g.Key != selected))
@@ -165,7 +165,7 @@ public sealed partial class HistoryPage : Page
                 b.Click += (_, _) =>
                 {
                     if ((Vehicles.ItemsSource as IEnumerable<HistoryRow>)
-                            ?.FirstOrDefault(r => r.G.Key == key) is { } row) Vehicles.SelectedItem = row;
+                            ?.FirstOrDefault(r => r.History.Key == key) is { } row) Vehicles.SelectedItem = row;
                 };
                 Detail.Children.Add(b);
             }
@@ -181,8 +181,8 @@ public sealed partial class HistoryPage : Page
     private void OnSelected(object sender, SelectionChangedEventArgs e)
     {
         if (Vehicles.SelectedItem is not HistoryRow row) return;
-        selected = row.G.Key;
-        _ = ShowVehicle(row.G);
+        selected = row.History.Key;
+        _ = ShowVehicle(row.History);
     }
 
     private async Task ShowVehicle(HistoryVehicle g)

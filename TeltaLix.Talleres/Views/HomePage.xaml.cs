@@ -118,9 +118,9 @@ public sealed partial class HomePage : Page
     }
 
     static ApptRow? RowOf(object sender) => (sender as FrameworkElement)?.DataContext as ApptRow;
-    void OnOpenMove(object sender, ItemClickEventArgs e) => OpenAppointment(((ApptRow)e.ClickedItem).A);
-    async void OnOpenRequest(object sender, ItemClickEventArgs e) => await Assign(((ApptRow)e.ClickedItem).A);
-    async void OnAssign(object sender, RoutedEventArgs e) { if (RowOf(sender) is { } r) await Assign(r.A); }
+    void OnOpenMove(object sender, ItemClickEventArgs e) => OpenAppointment(((ApptRow)e.ClickedItem).Appointment);
+    async void OnOpenRequest(object sender, ItemClickEventArgs e) => await Assign(((ApptRow)e.ClickedItem).Appointment);
+    async void OnAssign(object sender, RoutedEventArgs e) { if (RowOf(sender) is { } r) await Assign(r.Appointment); }
 
     /// <summary>Offers the opening slot from the day the client asked for, never earlier than now.</summary>
     async Task Assign(Appointment a)
@@ -132,21 +132,21 @@ public sealed partial class HomePage : Page
 
     void OnCall(object sender, RoutedEventArgs e)
     {
-        if (RowOf(sender)?.A.Client?.Phone is { Length: > 0 } tel) AppState.Open("tel:" + tel);
+        if (RowOf(sender)?.Appointment.Client?.Phone is { Length: > 0 } tel) AppState.Open("tel:" + tel);
     }
 
     async void OnSeen(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is not { } r) return;
-        try { await AppState.Data.AckCancellation(r.A.Id); await Load(); }
+        try { await AppState.Data.AckCancellation(r.Appointment.Id); await Load(); }
         catch (Exception ex) { Error.Message = AppState.T(ErrorKeys.Of(ex)); Error.IsOpen = true; }
     }
 
     async void OnStep(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is not { } r) return;
-        if (!r.Out) { await IntakeWindow.Show(r.A); await Load(); return; }
-        try { await AppState.Data.SetAppointmentStatus(r.A.Id, "done"); await Load(); }
+        if (!r.Out) { await IntakeWindow.Show(r.Appointment); await Load(); return; }
+        try { await AppState.Data.SetAppointmentStatus(r.Appointment.Id, "done"); await Load(); }
         catch (Exception ex) { Error.Message = AppState.T(ErrorKeys.Of(ex)); Error.IsOpen = true; }
     }
 

@@ -84,14 +84,14 @@ public sealed partial class InShopPage : Page
 
     void OnOpen(object sender, ItemClickEventArgs e)
     {
-        if (e.ClickedItem is InShopRow row) Frame.Navigate(typeof(WorkLogPage), new WorkLogTarget(row.A.Id));
+        if (e.ClickedItem is InShopRow row) Frame.Navigate(typeof(WorkLogPage), new WorkLogTarget(row.Appointment.Id));
     }
 
     /// <summary>Edit the order: the same dialog the agenda uses, in place.</summary>
     void OnMore(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement anchor || RowOf(sender) is not { } row) return;
-        var a = row.A;
+        var a = row.Appointment;
         var menu = new MenuFlyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight };
         var edit = new MenuFlyoutItem
         {
@@ -114,7 +114,7 @@ public sealed partial class InShopPage : Page
     void OnDocument(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement anchor || RowOf(sender) is not { } row) return;
-        var a = row.A;
+        var a = row.Appointment;
         var menu = new MenuFlyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
 
         // A car with no stage yet starts with the inspection as its first document.
@@ -158,7 +158,7 @@ public sealed partial class InShopPage : Page
     async void OnIntake(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is not { } row) return;
-        await IntakeWindow.Show(row.A);
+        await IntakeWindow.Show(row.Appointment);
         await Load();
     }
 
@@ -170,7 +170,7 @@ public sealed partial class InShopPage : Page
         if (RowOf(sender) is not { } row) return;
         try
         {
-            await AppState.Data.SetAppointmentStatus(row.A.Id, "done");
+            await AppState.Data.SetAppointmentStatus(row.Appointment.Id, "done");
             await Load();
         }
         catch (System.Exception ex)

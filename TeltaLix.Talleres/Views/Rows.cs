@@ -15,7 +15,7 @@ namespace TeltaLix.Talleres.Views;
 /// <summary>One waiting-list row.</summary>
 public sealed class ApptRow
 {
-    public Appointment A { get; }
+    public Appointment Appointment { get; }
 
     /// <summary>The weekday the work is for; empty until a day is given.</summary>
     public string DayName { get; }
@@ -37,9 +37,9 @@ public sealed class ApptRow
         get
         {
             var s = AppState.S;
-            var at = A.Starts ?? A.RequestedDate?.ToDateTime(TimeOnly.FromTimeSpan(TimeSpan.FromHours(12)));
+            var at = Appointment.Starts ?? Appointment.RequestedDate?.ToDateTime(TimeOnly.FromTimeSpan(TimeSpan.FromHours(12)));
             var day = at is { } d ? s.T("home.cancelledFor", ("date", s.WeekdayShort(d) + " " + s.DayMonth(d))) : null;
-            return string.Join(", ", new[] { A.Title, day }.Where(x => !string.IsNullOrEmpty(x)));
+            return string.Join(", ", new[] { Appointment.Title, day }.Where(x => !string.IsNullOrEmpty(x)));
         }
     }
     public string Line { get; }
@@ -52,7 +52,7 @@ public sealed class ApptRow
 
     public ApptRow(Appointment a, DateTime? at = null)
     {
-        A = a;
+        Appointment = a;
         var s = AppState.S;
         DayName = at is { } d ? s.WeekdayShort(d) : "";
         DayNumber = at is { } n ? n.Day.ToString(s.Culture) : "";
@@ -82,12 +82,12 @@ public sealed class VehicleChip
 /// <summary>One row of the client log.</summary>
 public sealed class ClientRow
 {
-    public ShopClient C { get; }
-    public string Name => C.Name;
+    public ShopClient Client { get; }
+    public string Name => Client.Name;
     /// <summary>The owner's document, formatted.</summary>
-    public string Document => Rules.FormatDocument(C.Document);
+    public string Document => Rules.FormatDocument(Client.Document);
     public string Phone { get; }
-    public string Email => C.Email ?? "";
+    public string Email => Client.Email ?? "";
 
     /// <summary>Every vehicle this owner has.</summary>
     public string Vehicles { get; }
@@ -97,7 +97,7 @@ public sealed class ClientRow
 
     public ClientRow(ShopClient c, IReadOnlyDictionary<string, string> insurers)
     {
-        C = c;
+        Client = c;
         Phone = Rules.FormatPhone(c.Phone);
         FirstPlate = c.Vehicles.FirstOrDefault(v => !string.IsNullOrEmpty(v.Plate))?.Plate ?? "";
         Vehicles = string.Join(", ", c.Vehicles.Select(v => Rules.VehicleName(v)).Where(x => x.Length > 0));
@@ -120,15 +120,15 @@ public sealed class ClientRow
     public bool HasDocument => Document.Length > 0;
     public bool HasEmail => Email.Length > 0;
     /// <summary>Searching by plate only has one answer when there is one vehicle.</summary>
-    public bool HasPlate => FirstPlate.Length > 0 && C.Vehicles.Count == 1;
+    public bool HasPlate => FirstPlate.Length > 0 && Client.Vehicles.Count == 1;
 }
 
 /// <summary>One row of the vehicle log: everything the shop knows about a vehicle, in one line.</summary>
 public sealed class VehicleRow
 {
-    public ShopVehicle V { get; }
-    public string Plate => V.Plate ?? "";
-    public string Make => V.Brand ?? "";
+    public ShopVehicle Vehicle { get; }
+    public string Plate => Vehicle.Plate ?? "";
+    public string Make => Vehicle.Brand ?? "";
     public string Name { get; }
     public string Details { get; }
     public bool HasPlate => Plate.Length > 0;
@@ -136,12 +136,12 @@ public sealed class VehicleRow
     /// <summary>The plate as one unbroken, upper-case token.</summary>
     public string PlateText => Plate.Replace(" ", "").ToUpperInvariant();
 
-    public string TaxId => V.TaxId ?? "";
+    public string TaxId => Vehicle.TaxId ?? "";
     public bool HasTaxId => TaxId.Length > 0;
     public string TaxIdLine => HasTaxId ? AppState.T("vehicle.fieldTaxId") + " " + TaxId : "";
 
     /// <summary>The chassis number, labelled with its long name.</summary>
-    public string Vin => V.Vin ?? "";
+    public string Vin => Vehicle.Vin ?? "";
     public string VinLine => HasVin ? AppState.T("vehicle.fieldVinLong") + " " + Vin : "";
     public bool HasVin => Vin.Length > 0;
 
@@ -152,7 +152,7 @@ public sealed class VehicleRow
     public VehicleRow(ShopVehicle v, IReadOnlyDictionary<string, string> insurers)
     {
         var s = AppState.S;
-        V = v;
+        Vehicle = v;
         Name = Rules.VehicleName(v);
         Insurer = v.InsurerId is { } i && insurers.TryGetValue(i, out var n) ? n : (v.InsurerId ?? "");
 
@@ -169,12 +169,12 @@ public sealed class VehicleRow
 /// <summary>One vehicle in the shop and what it is in for.</summary>
 public sealed class InShopRow
 {
-    public Appointment A { get; }
-    public string Plate => A.Vehicle?.Plate ?? "";
-    public string Make => A.Vehicle?.Brand ?? "";
-    public string Vehicle => A.Vehicle is { } v ? Rules.VehicleName(v) : "";
-    public string Owner => A.Client?.Name ?? "";
-    public string Phone => string.IsNullOrWhiteSpace(A.Client?.Phone) ? A.Client?.Email ?? "" : Rules.FormatPhone(A.Client!.Phone!);
+    public Appointment Appointment { get; }
+    public string Plate => Appointment.Vehicle?.Plate ?? "";
+    public string Make => Appointment.Vehicle?.Brand ?? "";
+    public string Vehicle => Appointment.Vehicle is { } v ? Rules.VehicleName(v) : "";
+    public string Owner => Appointment.Client?.Name ?? "";
+    public string Phone => string.IsNullOrWhiteSpace(Appointment.Client?.Phone) ? Appointment.Client?.Email ?? "" : Rules.FormatPhone(Appointment.Client!.Phone!);
     public bool HasPhone => Phone.Length > 0;
 
     /// <summary>What is being done to it right now, if the crew has said so.</summary>
@@ -182,26 +182,26 @@ public sealed class InShopRow
     {
         get
         {
-            if (A.Stages?.FirstOrDefault() is not { } s)
+            if (Appointment.Stages?.FirstOrDefault() is not { } s)
                 return AppState.T("inShop.undocumented");
             return string.Join(": ", new[]
             {
                 s.Area is { } ar ? AppState.T("work.area." + ar) : null,
                 s.Kind == "final" ? AppState.T("work.finalTitle")
-                    : string.IsNullOrWhiteSpace(s.Name) ? AppState.T("work.logTitle", ("n", A.StageCount)) : s.Name
+                    : string.IsNullOrWhiteSpace(s.Name) ? AppState.T("work.logTitle", ("n", Appointment.StageCount)) : s.Name
             }.Where(x => !string.IsNullOrEmpty(x)));
         }
     }
 
-    public string Work => A.Title;
+    public string Work => Appointment.Title;
     /// <summary>Whether there is a description to show on its own line.</summary>
     public bool HasWork => Work.Length > 0;
 
     /// <summary>When it came into the shop, if known.</summary>
-    public string Since => A.Starts is { } t ? AppState.T("inShop.since", ("date", AppState.S.WhenInSentence(t))) : "";
+    public string Since => Appointment.Starts is { } t ? AppState.T("inShop.since", ("date", AppState.S.WhenInSentence(t))) : "";
 
     /// <summary>When it is supposed to go out, if planned.</summary>
-    public string Until => A.Ends is { } t ? AppState.T("inShop.until", ("date", AppState.S.WhenInSentence(t))) : "";
+    public string Until => Appointment.Ends is { } t ? AppState.T("inShop.until", ("date", AppState.S.WhenInSentence(t))) : "";
     public bool HasUntil => Until.Length > 0;
 
     public ShopColour.Swatch? Swatch { get; }
@@ -213,7 +213,7 @@ public sealed class InShopRow
     /// <param name="colours">The colour register by vehicle id.</param>
     public InShopRow(Appointment a, IReadOnlyDictionary<string, string>? colours = null)
     {
-        A = a;
+        Appointment = a;
         Swatch = ShopColour.Pick(a.ClientVehicleId is { } vid && colours is not null
             && colours.TryGetValue(vid, out var n) ? n : null, a.Vehicle?.Color);
     }
@@ -222,17 +222,17 @@ public sealed class InShopRow
 /// <summary>One vehicle from the log, with what the web already knows about it.</summary>
 public sealed class HistoryRow
 {
-    public HistoryVehicle G { get; }
-    public string Plate => G.Vehicle.Plate ?? "";
-    public string Make => G.Vehicle.Brand ?? "";
-    public string Vehicle => Rules.VehicleName(G.Vehicle);
-    public string Owner => G.Client?.Name ?? "";
+    public HistoryVehicle History { get; }
+    public string Plate => History.Vehicle.Plate ?? "";
+    public string Make => History.Vehicle.Brand ?? "";
+    public string Vehicle => Rules.VehicleName(History.Vehicle);
+    public string Owner => History.Client?.Name ?? "";
     public string Meta { get; }
 
     public HistoryRow(HistoryVehicle g)
     {
         var s = AppState.S;
-        G = g;
+        History = g;
         var visits = g.Visits.Count == 1 ? s.T("history.visitsOne") : s.T("history.visits", ("n", g.Visits.Count));
         var last = g.Last is { } d ? s.T("history.last", ("date", s.DayMonth(d.LocalDateTime) + " " + d.LocalDateTime.Year.ToString(s.Culture))) : null;
         Meta = string.Join(", ", new[] { visits, last }.Where(x => !string.IsNullOrEmpty(x)));
