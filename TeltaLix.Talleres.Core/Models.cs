@@ -368,7 +368,7 @@ public sealed class ShopDraft
         Address = s.Address ?? "",
         Department = s.Department ?? "",
         City = s.City ?? "",
-        Services = (Rules.WorkshopServices).Where(x => s.Services?.Contains(x) ?? false).ToList(),
+        Services = Rules.WorkshopServices.Where(x => s.Services?.Contains(x) ?? false).ToList(),
     };
 }
 

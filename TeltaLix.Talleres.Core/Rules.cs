@@ -101,10 +101,10 @@ public static class Rules
     public static (int from, int to) DayHours(IReadOnlyCollection<OpeningDay>? hours)
     {
         if (hours is not { Count: > 0 }) return (8, 18);
-        static double Fz(string t) =>
+        static double HourOf(string t) =>
             int.Parse(t[..2], CultureInfo.InvariantCulture) +
             int.Parse(t[3..5], CultureInfo.InvariantCulture) / 60.0;
-        return ((int)Math.Floor(hours.Min(h => Fz(h.Open))), (int)Math.Ceiling(hours.Max(h => Fz(h.Close))));
+        return ((int)Math.Floor(hours.Min(h => HourOf(h.Open))), (int)Math.Ceiling(hours.Max(h => HourOf(h.Close))));
     }
 
     /// <summary>The planner's grid: every working day plus any with an appointment.</summary>
@@ -116,7 +116,7 @@ public static class Rules
             .Where(d => working.Contains(IsoDay(d)) || all.Any(a =>
             {
                 var span = a.Span();
-                return span is { } v && v.Item1 < d.AddDays(1) && v.Item2 > d;
+                return span is { } v && v.From < d.AddDays(1) && v.To > d;
             }))
             .ToList();
     }

@@ -75,14 +75,14 @@ public static class ShopColour
             return new Swatch(Palette[exact.Value.Family][exact.Value.Step], null, exact.Value.Family);
         }
 
-        var enHex = FromName(shopText);
-        if (enHex is null || Cell(enHex) is not { } found)
+        var namedHex = FromName(shopText);
+        if (namedHex is null || Cell(namedHex) is not { } found)
         {
             return null;
         }
 
         var label = (shopText ?? "").Trim();
-        return new Swatch(enHex, label.StartsWith('#') ? null : label, found.Family);
+        return new Swatch(namedHex, label.StartsWith('#') ? null : label, found.Family);
     }
 
     // The palette cell nearest to a six-digit hex code, by RGB distance.
