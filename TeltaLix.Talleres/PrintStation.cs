@@ -74,16 +74,16 @@ public static class PrintStation
         busy = true;
         try
         {
-            var shop = AppState.Shop.Id;
+            var shopId = AppState.Shop.Id;
             // Without a shop id there is nothing to register or claim prints for.
-            if (string.IsNullOrEmpty(shop)) return;
+            if (string.IsNullOrEmpty(shopId)) return;
             // Reports the station as alive at most about once a minute.
             if (DateTimeOffset.Now - lastTouch > TimeSpan.FromSeconds(55))
             {
-                await AppState.Data.TouchPrintStation(shop, DeviceId, Environment.MachineName);
+                await AppState.Data.TouchPrintStation(shopId, DeviceId, Environment.MachineName);
                 lastTouch = DateTimeOffset.Now;
             }
-            foreach (var job in await AppState.Data.WaitingPrintJobs(shop))
+            foreach (var job in await AppState.Data.WaitingPrintJobs(shopId))
             {
                 if (!await AppState.Data.ClaimPrintJob(job.Id, DeviceId)) continue;
                 await Print(window, "/taller/agenda/ingreso?id=" + Uri.EscapeDataString(job.AppointmentId));

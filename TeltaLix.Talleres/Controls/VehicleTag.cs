@@ -11,9 +11,9 @@ public static class VehicleTag
 {
     public static SolidColorBrush Brush(Swatch? swatch)
     {
-        var ch = swatch is null ? 0 : Convert.ToInt32(swatch.Hex[1..], 16);
-        return new SolidColorBrush(Windows.UI.Color.FromArgb(255, (byte)(ch >> 16),
-            (byte)(ch >> 8), (byte)ch));
+        var rgb = swatch is null ? 0 : Convert.ToInt32(swatch.Hex[1..], 16);
+        return new SolidColorBrush(Windows.UI.Color.FromArgb(255, (byte)(rgb >> 16),
+            (byte)(rgb >> 8), (byte)rgb));
     }
 
     public static StackPanel ColourLine(Swatch swatch) => new()

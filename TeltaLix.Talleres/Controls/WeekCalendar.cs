@@ -191,7 +191,7 @@ public sealed class WeekCalendar : UserControl
         };
         Content = scroll;
     }
-    private sealed record Placed(Appointment A, DateTime S, DateTime E, Part Part, int Lane);
+    private sealed record Placed(Appointment Appointment, DateTime Start, DateTime End, Part Part, int Lane);
 
     private enum Part { Start, Middle, End }
 }

@@ -62,9 +62,9 @@ public sealed class WeekGantt : UserControl
             Grid line = new() { IsHitTestVisible = false };
             line.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(nowCol, GridUnitType.Star) });
             line.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(days.Count - nowCol, GridUnitType.Star) });
-            Border now1 = new() { Width = 2, HorizontalAlignment = HorizontalAlignment.Left, Background = Ui.Brush("AccentFillColorDefaultBrush") };
-            Grid.SetColumn(now1, 1);
-            line.Children.Add(now1);
+            Border nowLine = new() { Width = 2, HorizontalAlignment = HorizontalAlignment.Left, Background = Ui.Brush("AccentFillColorDefaultBrush") };
+            Grid.SetColumn(nowLine, 1);
+            line.Children.Add(nowLine);
             Grid.SetColumn(line, 1);
             Grid.SetRow(line, 1);
             Grid.SetRowSpan(line, timed.Count);

@@ -87,12 +87,12 @@ public static class AppointmentDialogs
         items.AddRange(services.Select((string x) => Svc(x)!));
         var service = new ComboBox { Header = s.T("agenda.what"), ItemsSource = items, HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = current == null ? 0 : services.IndexOf(current) + 1 };
         var description = new TextBox { Header = s.T("intake.description"), PlaceholderText = s.T("agenda.whatPlaceholder"), MaxLength = 160, Text = Rules.WorkDescription(existing?.Title ?? "", Svc(current)) };
-        var services_row = new Grid { ColumnSpacing = 12 };
-        services_row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        services_row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.4, GridUnitType.Star) });
-        services_row.Children.Add(service);
+        var servicesRow = new Grid { ColumnSpacing = 12 };
+        servicesRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        servicesRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.4, GridUnitType.Star) });
+        servicesRow.Children.Add(service);
         Grid.SetColumn(description, 1);
-        services_row.Children.Add(description);
+        servicesRow.Children.Add(description);
 
         // Times are picked in steps of a quarter of an hour.
         var (open, close) = Rules.DayHours(shop.OpeningHours);
@@ -156,8 +156,8 @@ public static class AppointmentDialogs
         {
             try
             {
-                var all_clients = await AppState.Data.ListClients(shop.Id);
-                all = all_clients.SelectMany(c => c.Vehicles.Select(v => new Pickable { Vehicle = v, Client = c })).ToList();
+                var clients = await AppState.Data.ListClients(shop.Id);
+                all = clients.SelectMany(c => c.Vehicles.Select(v => new Pickable { Vehicle = v, Client = c })).ToList();
             }
             catch (Exception e) { Log.Write("vehicles: " + e.Message); }
         }
@@ -186,7 +186,7 @@ public static class AppointmentDialogs
         var body = new StackPanel { Spacing = 16 };
         body.Children.Add(Ui.Strong(s.T("agenda.vehicle")));
         body.Children.Add(vehicleHost);
-        body.Children.Add(services_row);
+        body.Children.Add(servicesRow);
         body.Children.Add(Split(fromDay, fromTime));
         body.Children.Add(Split(untilDay, untilTime));
         body.Children.Add(quick);
@@ -294,9 +294,9 @@ public static class AppointmentDialogs
             var text = new TextBlock { Text = label, TextTrimming = TextTrimming.CharacterEllipsis };
             if (danger)
             {
-                var tod = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["SystemFillColorCriticalBrush"];
-                icon.Foreground = tod;
-                text.Foreground = tod;
+                var critical = Ui.Brush("SystemFillColorCriticalBrush");
+                icon.Foreground = critical;
+                text.Foreground = critical;
             }
             content.Children.Add(icon);
             content.Children.Add(text);

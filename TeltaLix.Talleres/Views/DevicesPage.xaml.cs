@@ -158,13 +158,13 @@ public sealed partial class DevicesPage : Page
 
         if (device.SignedOutAt is null)
         {
-            var out_ = new MenuFlyoutItem { Text = s.T("devices.signOut"), Icon = new FontIcon { Glyph = "\uF3B1" } };
-            out_.Click += async (_, _) =>
+            var signOut = new MenuFlyoutItem { Text = s.T("devices.signOut"), Icon = new FontIcon { Glyph = "\uF3B1" } };
+            signOut.Click += async (_, _) =>
             {
                 if (await Ui.Confirm(s.T("devices.signOut") + ": " + device.Alias, s.T("devices.signOutConfirm"), s.T("devices.signOut")))
                     await Act(() => AppState.Data.SignOutDevice(device.Id));
             };
-            menu.Items.Add(out_);
+            menu.Items.Add(signOut);
         }
 
         var remove = new MenuFlyoutItem

@@ -14,7 +14,7 @@ namespace TeltaLix.Talleres.Views;
 public sealed partial class HistoryPage : Page
 {
     private List<HistoryVehicle> items = new();
-    private string? selected;   // GarageVehicle.Key of the chosen row
+    private string? selected;   // HistoryVehicle.Key of the chosen row
     private int generation;     // drops a ShowVehicle() for a vehicle they already left
     private bool loading;
     private string? sig;        // last list shown – a quiet refresh repaints only if it moved
