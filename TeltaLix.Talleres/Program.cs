@@ -16,7 +16,7 @@ public static class Program
     {
         // Velopack handles its own install/update hook arguments before anything else starts.
         Velopack.VelopackApp.Build().Run();
-        if (args.Contains("--check-update-and-exit")) return UpdateCheck.Run(args);
+        if (args.Contains(UpdateCheck.Flag)) return UpdateCheck.Run(args);
 
         WinRT.ComWrappersSupport.InitializeComWrappers();
         Application.Start(_ =>

@@ -16,7 +16,7 @@ public static class LogoImage {
         double w = decoder.OrientedPixelWidth, h = decoder.OrientedPixelHeight;
         bool png = type != "image/jpeg";
         if (Math.Max(w, h) <= Side && (type == "image/png" || type == "image/jpeg")) return (data, type);
-        double scale = Math.Min(1, (double)Side / Math.Max(w, h));
+        double scale = Math.Min(1, Side / Math.Max(w, h));
         BitmapTransform transform = new BitmapTransform {
             ScaledWidth = (uint)Math.Max(1, Math.Round(decoder.PixelWidth * scale)),
             ScaledHeight = (uint)Math.Max(1, Math.Round(decoder.PixelHeight * scale)),

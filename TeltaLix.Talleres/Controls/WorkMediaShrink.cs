@@ -40,11 +40,11 @@ public static class WorkMediaShrink
         return null;
     }
 
-    static (uint w, uint h) Fit(double width, double height, int max = 1280)
+    static (uint w, uint h) Fit(double width, double height, int max = VideoMaxSide)
     {
         var scale = Math.Min(1.0, max / Math.Max(width, height));
         uint Even(double n) => (uint)Math.Max(2, Math.Round(n * scale / 2) * 2); // H.264 wants even dimensions
-        return ((uint)Even(width), (uint)Even(height));
+        return (Even(width), Even(height));
     }
 
     /// <summary>Transcodes a video to a downscaled MP4, trimmed to the first minute, and
@@ -56,7 +56,7 @@ public static class WorkMediaShrink
         catch { throw new MediaShrinkException(false); }
         var length = props.Duration;
 
-        double width = (double)props.Width, height = (double)props.Height;
+        double width = props.Width, height = props.Height;
         if (width <= 0 || height <= 0 || length <= TimeSpan.Zero) throw new MediaShrinkException(false);
         var (w, h) = Fit(width, height, VideoMaxSide);
         MediaEncodingProfile profile;

@@ -79,12 +79,12 @@ public static class AppointmentDialogs
         };
 
         // The services come from the shop's settings; an older title that starts with one of them preselects it.
-        var shop = AppState.Shop!;
+        var shop = AppState.Shop;
         var services = shop.Services ?? [];
         var current = existing?.Service ?? services.FirstOrDefault(x => existing?.Title is { Length: > 0 } t && (t == Svc(x) || t.StartsWith(Svc(x) + ", ", StringComparison.Ordinal)));
         string? Svc(string? key) => string.IsNullOrEmpty(key) ? "" : s.T("workshop.service." + key);
         var items = new List<string> { s.T("workshop.field.choose") };
-        items.AddRange(services.Select((string x) => Svc(x)!));
+        items.AddRange(services.Select(x => Svc(x)!));
         var service = new ComboBox { Header = s.T("agenda.what"), ItemsSource = items, HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = current == null ? 0 : services.IndexOf(current) + 1 };
         var description = new TextBox { Header = s.T("intake.description"), PlaceholderText = s.T("agenda.whatPlaceholder"), MaxLength = 160, Text = Rules.WorkDescription(existing?.Title ?? "", Svc(current)) };
         var servicesRow = new Grid { ColumnSpacing = 12 };
