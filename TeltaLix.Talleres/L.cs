@@ -2,7 +2,7 @@ using Microsoft.UI.Xaml.Markup;
 
 namespace TeltaLix.Talleres;
 
-/// <summary>`{loc:L Key=anda.filtro}` in XAML; reads the current language at the
+/// <summary>`{t:L Key=nav.home}` in XAML; reads the current language at the
 /// time the element is created.</summary>
 [MarkupExtensionReturnType(ReturnType = typeof(string))]
 public sealed class L : MarkupExtension

@@ -3,13 +3,13 @@ using System.Net; using System.Security.Cryptography; using System.Text;
 using Windows.Foundation; using Windows.Graphics.Imaging; using Windows.Storage.Streams;
 namespace TeltaLix.Talleres.Controls;
 
-// Vehicle logos are downloaded once and kept on disk so they show without internet later; work photos are shrunk here too.
+// Shop logos are downloaded once and kept on disk so they show without internet later; a new logo is shrunk here too.
 public static class LogoImage {
     private static readonly System.Net.Http.HttpClient http = new();
-    public const int Side = 512;   // largest edge of a resized work photo; bounds the per-image disk cost
+    public const int Side = 512;   // largest edge of a resized logo; bounds the per-image disk cost
 
-    // Resizes a work photo so its longest edge is at most Side pixels. JPEG stays JPEG, anything else is written
-    // as PNG; small PNG and JPEG photos pass through unchanged.
+    // Resizes a logo so its longest edge is at most Side pixels. JPEG stays JPEG, anything else is written
+    // as PNG; small PNG and JPEG logos pass through unchanged.
     public static async Task<(byte[] Data, string Type)> Shrink(byte[] data, string type) {
         using InMemoryRandomAccessStream input = await WorkPhotos.Stream(data);
         BitmapDecoder decoder = await BitmapDecoder.CreateAsync(input);
