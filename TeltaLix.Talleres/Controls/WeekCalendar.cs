@@ -171,8 +171,7 @@ public sealed class WeekCalendar : UserControl
                 }.Where(v => !string.IsNullOrEmpty(v))));
                 // AutomationProperties.Name reads time + plate (or client) + work to screen readers explicitly.
                 AutomationProperties.SetName(ev, $"{at} {who} {x.Title}");
-                var target = x;
-                ev.Click += (_, _) => Open?.Invoke(target);
+                ev.Click += (_, _) => Open?.Invoke(x);
                 Grid.SetColumn(ev, lane);
                 col.Children.Add(ev);
             }

@@ -26,9 +26,8 @@ public sealed partial class HelpPage : Page
                 Header = s.T($"manual.{id}.title"), Description = s.T($"manual.{id}.lead"),
                 HeaderIcon = new FontIcon { Glyph = glyph }, IsClickEnabled = true,
             };
-            var topic = id;
             card.Click += (_, _) => IntakeWindow.ShowPage(
-                $"/taller/ayuda?tema={topic}", s.T("manual.title"), 900, 900);
+                $"/taller/ayuda?tema={id}", s.T("manual.title"), 900, 900);
             Body.Children.Add(card);
         }
         var web = new HyperlinkButton { Content = s.T("windows.openWeb"), Margin = new(-12, 12, 0, 0) };

@@ -117,8 +117,7 @@ public sealed partial class ShellPage : Page
         foreach (var m in AppState.Shops)
         {
             var item = new RadioMenuFlyoutItem { Text = m.Shop.Name, GroupName = "shops", IsChecked = m.Shop.Id == shop.Id };
-            var target = m;
-            item.Click += (_, _) => Switch(target);
+            item.Click += (_, _) => Switch(m);
             shops.Items.Add(item);
         }
         var button = new DropDownButton();
