@@ -145,8 +145,7 @@ public sealed partial class WorkLogPage : Page
         note.LostFocus += async (_, _) =>
         {
             if (note.Text.Trim() == (log.Note ?? "")) return;
-            await Act(() => AppState.Data.SetWorkLogNote(log.Id, note.Text));
-            log.Note = note.Text.Trim();
+            await Act(async () => { await AppState.Data.SetWorkLogNote(log.Id, note.Text); log.Note = note.Text.Trim(); });
         };
         panel.Children.Add(note);
         panel.Children.Add(Suggestions(note));
@@ -246,8 +245,7 @@ public sealed partial class WorkLogPage : Page
         note.LostFocus += async (_, _) =>
         {
             if (note.Text.Trim() == (p.Note ?? "")) return;
-            await Act(() => AppState.Data.SetWorkNote(p.Id, note.Text));
-            p.Note = note.Text.Trim();
+            await Act(async () => { await AppState.Data.SetWorkNote(p.Id, note.Text); p.Note = note.Text.Trim(); });
         };
         return new StackPanel { Spacing = 6, Margin = new Thickness(0, 0, 12, 12), Children = { top, note } };
     }
