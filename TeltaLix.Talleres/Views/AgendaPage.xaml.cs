@@ -83,7 +83,7 @@ public sealed partial class AgendaPage : Page
         try
         {
             var fresh = await AppState.Data.ListAppointments(AppState.Shop.Id, week, week.AddDays(7));
-            if (silent && shown != week) return;   // they paged meanwhile
+            if (shown != week) return;   // they paged meanwhile
             // The swimlane's now marker advances daily even from the
             // launch sync cache, so the day joins the signature.
             bool same = LiveRefresh.Same(ref sig, shown, fresh, AppState.Now.Date);

@@ -115,7 +115,12 @@ public sealed partial class DevicesPage : Page
 
         // Built once; later refreshes leave it in place.
         if (QrSlot.Children.Count == 0)
-            QrSlot.Children.Add(await DownloadQr.Build(false));
+        {
+            var qr = await DownloadQr.Build(false);
+            // A newer load has rebuilt the page meanwhile and adds the QR itself.
+            if (data != d) return;
+            QrSlot.Children.Add(qr);
+        }
 
         if (d.Stations.Count > 0)
         {
