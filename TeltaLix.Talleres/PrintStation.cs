@@ -37,7 +37,7 @@ public static class PrintStation
                 deviceId = Guid.NewGuid().ToString("N");
                 File.WriteAllText(file, deviceId);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // A read-only or locked profile: the session keeps one id rather than one per poll.
                 deviceId ??= Guid.NewGuid().ToString("N");
