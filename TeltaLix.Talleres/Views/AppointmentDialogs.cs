@@ -167,7 +167,7 @@ public static class AppointmentDialogs
 
         async Task Persist()
         {
-            var start = From() ?? throw new InvalidOperationException("agenda.endBeforeStart");
+            var start = From() ?? throw new InvalidOperationException("agenda.startMissing");
             DateTime? end = untilDay.Date is { } e && untilTime.SelectedTime is { } day ? e.Date + day : null;
             if (end is { } after && after <= start)
             {
