@@ -75,7 +75,7 @@ public static class WorkPhotos
         using var stream = await Stream(bytes);
         var decoder = await BitmapDecoder.CreateAsync(stream);
         var transform = new BitmapTransform { Rotation = turns == 1 ? BitmapRotation.Clockwise90Degrees : turns == 2 ? BitmapRotation.Clockwise180Degrees : BitmapRotation.Clockwise270Degrees };
-        var soft = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform, ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb);
+        using var soft = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform, ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb);
         var source = new SoftwareBitmapSource();
         await source.SetBitmapAsync(soft);
         return source;

@@ -155,7 +155,7 @@ public sealed partial class SignInPage : Page
         if (withPassword && PasswordEmail.Text.Length == 0) PasswordEmail.Text = Email.Text;
     }
 
-    private void OnPasswordKey(object sender, KeyRoutedEventArgs e) { if (e.Key == Windows.System.VirtualKey.Enter) OnPasswordSignIn(sender, e); }
+    private void OnPasswordKey(object sender, KeyRoutedEventArgs e) { if (e.Key == Windows.System.VirtualKey.Enter && PasswordButton.IsEnabled) OnPasswordSignIn(sender, e); }
 
     private async void OnPasswordSignIn(object sender, RoutedEventArgs e)
     {
